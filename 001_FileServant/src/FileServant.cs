@@ -523,7 +523,7 @@ namespace FileServant
 
 
 
-    class Util
+    partial class Util
     {
         public static string toolName = "File Servant";
         public static string toolPipeName = "FileServantPipe";

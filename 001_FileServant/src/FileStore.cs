@@ -236,8 +236,8 @@ namespace FileServant
             if (rootShare.pass != null && rootShare.pass != pass)
                 throw new AuthenticationRequired(urlStr);
 
-            String itemPath = rootShare.directory.FullName + "\\" + urlStr.Substring(rootShare.rootDirName.Length).Replace('/', '\\');
-            itemPath = itemPath.Replace("\\\\", "\\");
+            String itemPath = rootShare.directory.FullName + Path.DirectorySeparatorChar + urlStr.Substring(rootShare.rootDirName.Length).Replace('/', Path.DirectorySeparatorChar);
+            itemPath = itemPath.Replace(new String(Path.DirectorySeparatorChar, 2), Path.DirectorySeparatorChar.ToString());
 
             DirectoryInfo itemParent = Directory.GetParent(itemPath);
 
@@ -271,7 +271,7 @@ namespace FileServant
         }
 
         /*****************************************************************************************************************/
-        public VirtualFile GetFile(URL url, string user, string pass, bool createFile)
+        public VirtualFile GetFile(URL url, string user, string pass, bool createFile = false)
         {
             try
             {

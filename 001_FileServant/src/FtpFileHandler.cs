@@ -220,7 +220,7 @@ namespace FileServant
 						}
 						FileStore.URL url = new FileStore.URL(path);
 						FileStore.VirtualFile dir = fileStore.GetFile(url, user, pass, false);
-						if( dir.type == FileStore.VirtualFile.filetype.file || dir.permission == FileStore.Permission.@readonly || dir.virtualPath.LastIndexOf('/')==0 )
+						if( dir.type == FileStore.VirtualFile.filetype.file || dir.permission == FileStore.Permission.read || dir.virtualPath.LastIndexOf('/')==0 )
 						{
 							fin.Write("550 Failed to delete directory.\r\n");
 						}
@@ -504,11 +504,11 @@ namespace FileServant
 						{
 							FileStore.VirtualFile baseDir = fileStore.GetFile(new FileStore.URL(path), user, pass, false);
 							Log.DirServe(clientIP, baseDir);
-							FileStore.VirtualFile[] dir = fileStore.ListFiles(new FileStore.URL(path), user, pass);
+							List<FileStore.VirtualFile> dir = fileStore.ListFiles(new FileStore.URL(path), user, pass);
 							foreach( FileStore.VirtualFile file in dir )
 							{
 								string permissions = null;
-								if( file.permission == FileStore.Permission.@readonly )
+								if( file.permission == FileStore.Permission.read )
 								{
 									permissions = file.type==FileStore.VirtualFile.filetype.directory?"dr-xr-xr-x" : "-r--r--r--";
 								}

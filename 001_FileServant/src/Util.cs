@@ -7,9 +7,8 @@ namespace FileServant
     /**
      * Useful functions used by many classes.
      */
-    public class Util
+    public partial class Util
     {
-        public static String toolPipeName = ".fileservanttool";
     }
 
 }
