@@ -187,6 +187,7 @@ namespace FileServant
                         ipv4listener.Start();
 
                         ipv6listener = new TcpListener(IPAddress.IPv6Any, ((IPEndPoint)ipv4listener.LocalEndpoint).Port);
+                        ipv6listener.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
                         ipv6listener.Start();
                     }
                     else if (ipv4)
@@ -247,6 +248,7 @@ namespace FileServant
                             ipv4listener.Start();
 
                             ipv6listener = new TcpListener(IPAddress.IPv6Any, ((IPEndPoint)ipv4listener.LocalEndpoint).Port);
+                            ipv6listener.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
                             ipv6listener.Start();
                         }
                         else if (ipv4)
