@@ -572,6 +572,15 @@ namespace FileServant
             {
                 try
                 {
+                    NamedPipeClientStream runningServer = new NamedPipeClientStream(Util.toolPipeName);
+                    try
+                    {
+                        runningServer.Connect(200);
+                        runningServer.Close();
+                        return;
+                    }
+                    catch (Exception e) { }
+
                     namedPipeServer = new NamedPipeServerStream(Util.toolPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 }
                 catch (Exception e)
