@@ -338,7 +338,7 @@ namespace FileServant
 								long sendBytesTotal = 0;
 								while (sendBytesTotal < chunkSize && (virtualFile.share == null || virtualFile.share.online))
 								{
-									int sendBytesSingle = fileStream.Read(buffer, 0, buffer.Length);
+									int sendBytesSingle = fileStream.Read(buffer, 0, (int)Math.Min(buffer.Length, chunkSize - sendBytesTotal));
 									if (sendBytesSingle == 0) break;
 									responseStreamBuffered.Write(buffer, 0, sendBytesSingle);
 									sendBytesTotal += sendBytesSingle;
@@ -421,6 +421,7 @@ namespace FileServant
 					if (action == "createdir" && parameter1 != null && parameter2 != null)
 					{
 						// create new folder, parameter1 has url
+						parameter2 = parameter2.Replace('+', ' ');
 						parameter2 = parameter2.Trim();
 						if (parameter2 == "")
 						{
