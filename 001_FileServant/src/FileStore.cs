@@ -509,8 +509,7 @@ namespace FileServant
                     throw new FileStoreException("File size is less than resume index");
                 }
 
-                if (writeFromIndex > 0)
-                    fileStream.SetLength(writeFromIndex);
+                fileStream.SetLength(writeFromIndex);
 
                 fileStream.Seek(writeFromIndex, SeekOrigin.Begin);
 
