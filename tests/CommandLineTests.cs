@@ -105,6 +105,19 @@ namespace FileServant.Tests
             Assert.Contains("Error: Unknown option!", Command.Run(configHome, "/bogus"));
         }
 
+        static bool Answers(int argPort)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", argPort).Close();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
         [Theory]
         [InlineData("9.9.9.9", "A newer version (9.9.9.9) is available online!\nDownload update here: http://downloads.invalid/FileServant.msi")]
         [InlineData("1.0.0.0", "Version 1.0.0.0 (latest version)")]
@@ -120,7 +133,8 @@ namespace FileServant.Tests
             System.Diagnostics.Process updateServer = System.Diagnostics.Process.Start(Path.Combine(Paths.Root(), "stubs/update-server"), port + " " + Paths.Quote(versionFile));
             try
             {
-                System.Threading.Thread.Sleep(1000);
+                for (int n = 0; n < 100 && !Answers(port); n++)
+                    System.Threading.Thread.Sleep(100);
                 Command c = new Command(configHome, "http://127.0.0.1:" + port, "/?");
                 c.Ended(60);
                 Assert.Contains(argNotice, c.WaitFor("List of command line options"));
