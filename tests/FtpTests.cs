@@ -26,6 +26,8 @@ namespace FileServant.Tests
                 string names = ftp.Transfer("NLST");
                 Assert.Contains("a.txt\r\n", names);
                 Assert.Contains("sub\r\n", names);
+                File.WriteAllText(Path.Combine(s.folder, "sub", "z.txt"), "z");
+                Assert.Contains("z.txt\r\n", ftp.Transfer("NLST sub"));
                 Assert.Contains("a.txt", ftp.Send("STAT /Docs"));
             }
         }

@@ -499,6 +499,10 @@ namespace FileServant
 						{
 							path = line.Substring(line.IndexOf(' ') + 1);
 						}
+						if( !path.StartsWith("/") )
+						{
+							path = workingDirectory.virtualPath+"/"+path;
+						}
 						List<string> dirList = new List<string>();
 						try
 						{
