@@ -78,7 +78,6 @@ namespace FileServant.Tests
         {
             for (int n = 0; n < 300 && !Output.Contains(argText) && !process.HasExited; n++)
                 Thread.Sleep(100);
-            process.WaitForExit(100);
             Assert.Contains(argText, Output);
             return Output;
         }
