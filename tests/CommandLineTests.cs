@@ -105,6 +105,18 @@ namespace FileServant.Tests
             Assert.Contains("Error: Unknown option!", Command.Run(configHome, "/bogus"));
         }
 
+        [Fact]
+        public void ServingControlAnswersAfterSittingIdle()
+        {
+            using (Served s = new Served(FileStore.Permission.read))
+            {
+                // idle through two of the serving Control's 10 s waits for a command
+                System.Threading.Thread.Sleep(21000);
+                Assert.Single(s.control.ListShares());
+                Assert.Equal("SUCCESS", s.control.DeleteShare(new FileStore.URL("Docs")));
+            }
+        }
+
         static bool Answers(int argPort)
         {
             try

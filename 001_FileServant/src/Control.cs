@@ -606,13 +606,16 @@ namespace FileServant
                 shares = new List<FileStore.RootShare>();
 
                 serverIsRunning = true;
+                IAsyncResult res = null;
                 while (true)
                 {
                     // Wait for a connection
-                    IAsyncResult res = namedPipeServer.BeginWaitForConnection(new AsyncCallback(PipeConnected), this);
+                    if (res == null)
+                        res = namedPipeServer.BeginWaitForConnection(new AsyncCallback(PipeConnected), this);
                     if (res.AsyncWaitHandle.WaitOne(10000))
                     {
                         namedPipeServer.EndWaitForConnection(res);
+                        res = null;
                         try
                         {
                             // Read the message
