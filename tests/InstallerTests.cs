@@ -1,13 +1,16 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using InstallerActions;
 using Xunit;
 
 namespace FileServant.Tests
 {
-    // The installer's custom actions, on a registry of the tests' own (Mono's registry stands in for Windows').
+    // The installer's custom actions, on a registry and firewall rules of the tests' own (Mono's registry stands in
+    // for Windows', stubs/netsh for its firewall).
     public class InstallerTests
     {
         const string EnvironmentKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment";
@@ -17,6 +20,16 @@ namespace FileServant.Tests
         static InstallerTests()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Paths.NewFolder());
+            Environment.SetEnvironmentVariable("NETSH_RULES", Path.Combine(Paths.NewFolder(), "rules"));
+        }
+
+        static string FirewallRules()
+        {
+            ProcessStartInfo info = new ProcessStartInfo("/netsh.exe", "advfirewall firewall show rule name=\"File Servant\"");
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            using (Process netsh = Process.Start(info))
+                return netsh.StandardOutput.ReadToEnd();
         }
 
         static string SystemPath()
@@ -32,20 +45,25 @@ namespace FileServant.Tests
         }
 
         [Fact]
-        public void InstallAddsTheProgramFolderToPathOnce()
+        public void InstallAddsTheProgramFolderToPathAndTheFirewallRulesOnce()
         {
             new CustomActions().Install(new Hashtable());
             Assert.Equal(OriginalPath + ";" + installFolder, SystemPath());
             new CustomActions().Install(new Hashtable());
             Assert.Equal(OriginalPath + ";" + installFolder, SystemPath());
+            string rules = FirewallRules();
+            Assert.Equal(2, Regex.Matches(rules, "program: +" + Regex.Escape(Path.Combine(installFolder, "FileServant.exe")) + "\n").Count);
+            Assert.Matches("dir: +in\n", rules);
+            Assert.Matches("dir: +out\n", rules);
         }
 
         [Fact]
-        public void UninstallTakesTheFolderOutOfPath()
+        public void UninstallTakesTheFolderOutOfPathAndTheFirewallRulesAway()
         {
             new CustomActions().Install(new Hashtable());
             new CustomActions().Uninstall(new Hashtable());
             Assert.Equal(OriginalPath, SystemPath());
+            Assert.Contains("No rules match the specified criteria.", FirewallRules());
         }
     }
 }
