@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using FileServant;
 using Xunit;
 
@@ -29,6 +31,11 @@ namespace FileServant.Tests
                 File.WriteAllText(Path.Combine(s.folder, "sub", "z.txt"), "z");
                 Assert.Contains("z.txt\r\n", ftp.Transfer("NLST sub"));
                 Assert.Contains("a.txt", ftp.Send("STAT /Docs"));
+
+                // a data connection that the client drops at once
+                ftp.mode = "dropped";
+                Assert.Contains("\n426 ", ftp.Transfer("LIST"));
+                Assert.StartsWith("200", ftp.Send("NOOP"));
             }
         }
 
@@ -123,6 +130,17 @@ namespace FileServant.Tests
             {
                 Assert.StartsWith("501", ftp.Send("PORT 127,0,0"));
                 Assert.StartsWith("501", ftp.Send("EPRT |1|nowhere|x|"));
+                Assert.StartsWith("501", ftp.Send("PORT"));
+                Assert.StartsWith("501", ftp.Send("EPRT"));
+
+                // data goes back to the client's own address only
+                TcpListener other = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
+                other.Start();
+                int port = ((IPEndPoint)other.LocalEndpoint).Port;
+                Assert.StartsWith("200", ftp.Send("PORT 127,0,0,2," + (port / 256) + "," + (port % 256)));
+                Assert.StartsWith("425", ftp.Send("RETR /Docs/a.txt"));
+                Assert.False(other.Pending());
+                other.Stop();
             }
         }
 

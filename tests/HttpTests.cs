@@ -85,6 +85,11 @@ namespace FileServant.Tests
                 Assert.StartsWith("HTTP/1.1 303", reply);
                 Assert.Contains("Location: /Docs", reply);
                 Assert.Equal("line one\r\n--Xy not the end\r\n", File.ReadAllText(Path.Combine(s.folder, "up.txt")));
+
+                // the client stops sending before the end of the file
+                string cut = s.Http("POST /Docs HTTP/1.1\r\nContent-Type: multipart/form-data; boundary=XyZ", "--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"cut.txt\"\r\n\r\npart", 1000);
+                Assert.StartsWith("HTTP/1.1 400", cut);
+                Assert.Contains("Upload failed.", cut);
             }
         }
 
@@ -104,6 +109,20 @@ namespace FileServant.Tests
                 Assert.StartsWith("HTTP/1.1 303", s.Http(Form, "action=delete&parameter1=%2FDocs%2Fb.txt"));
                 Assert.False(File.Exists(Path.Combine(s.folder, "b.txt")));
                 Assert.StartsWith("HTTP/1.1 400", s.Http(Form, "action=delete&parameter1=%2FDocs"));
+            }
+        }
+
+        [Fact]
+        public void PagesShowNamesAsText()
+        {
+            using (Served s = new Served(FileStore.Permission.readwrite))
+            {
+                File.WriteAllText(Path.Combine(s.folder, "<i>'x\".txt"), "x");
+                Assert.DoesNotContain("<i>", s.Http("GET /Docs HTTP/1.1"));
+                Assert.DoesNotContain("<i>", s.Http("GET /Docs/%3Ci%3Enone HTTP/1.1"));
+                Assert.DoesNotContain("<i>", s.Http("POST /Docs HTTP/1.1\r\nContent-Type: multipart/form-data; boundary=XyZ", "--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"t.txt\"\r\nContent-Transfer-Encoding: <i>\r\n\r\nx\r\n--XyZ--\r\n"));
+                Directory.CreateDirectory(Path.Combine(s.folder, "x#y"));
+                Assert.Contains("<form action=\"/Docs/x%23y\"", s.Http("GET /Docs/x%23y HTTP/1.1"));
             }
         }
 
@@ -145,6 +164,17 @@ namespace FileServant.Tests
                 s.Http("GET /Docs HTTP/1.1");
                 s.Http("GET /Docs/a.txt HTTP/1.1");
                 Upload(s, "up.txt", "x");
+
+                // each FTP client under its own address, while another is logged in
+                using (Ftp first = new Ftp(s.ftpPort))
+                {
+                    first.Send("NOOP");
+                    using (Ftp second = new Ftp(s.ftpPort, "anonymous", "guest", "127.0.0.2"))
+                    {
+                        second.Send("NOOP");
+                        first.Transfer("RETR /Docs/up.txt");
+                    }
+                }
             }
 
             string written;
@@ -159,6 +189,7 @@ namespace FileServant.Tests
             Assert.Contains("127.0.0.1 directory listed: /Docs", written);
             Assert.Contains("127.0.0.1 file served: /Docs/a.txt", written);
             Assert.Contains("127.0.0.1 file written: /Docs/up.txt", written);
+            Assert.Contains("127.0.0.1 file served: /Docs/up.txt", written);
             Assert.Contains("Share deleted: /Docs -> " + folder, written);
             Assert.Contains("HTTP server offline", written);
         }

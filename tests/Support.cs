@@ -121,12 +121,15 @@ namespace FileServant.Tests
             control.DeleteAll();
         }
 
-        public string Http(string argRequest, string argBody = "")
+        // argMissing: bytes of the body that the client leaves out before it stops sending
+        public string Http(string argRequest, string argBody = "", int argMissing = 0)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", httpPort))
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(argRequest + "\r\nHost: localhost\r\nContent-Length: " + Encoding.UTF8.GetByteCount(argBody) + "\r\n\r\n" + argBody);
+                byte[] bytes = Encoding.UTF8.GetBytes(argRequest + "\r\nHost: localhost\r\nContent-Length: " + (Encoding.UTF8.GetByteCount(argBody) + argMissing) + "\r\n\r\n" + argBody);
                 client.GetStream().Write(bytes, 0, bytes.Length);
+                client.Client.Shutdown(SocketShutdown.Send);
+                client.ReceiveTimeout = 30000;
                 return new StreamReader(client.GetStream(), Encoding.UTF8).ReadToEnd();
             }
         }
@@ -140,9 +143,10 @@ namespace FileServant.Tests
         StreamReader reader;
         public string mode = "PASV";
 
-        public Ftp(int argPort, string argUser = "anonymous", string argPass = "guest")
+        public Ftp(int argPort, string argUser = "anonymous", string argPass = "guest", string argFrom = "127.0.0.1")
         {
-            control = new TcpClient("127.0.0.1", argPort);
+            control = new TcpClient(new IPEndPoint(IPAddress.Parse(argFrom), 0));
+            control.Connect("127.0.0.1", argPort);
             reader = new StreamReader(control.GetStream(), Encoding.UTF8);
             Assert.StartsWith("220", Reply());
             if (argUser != null)
@@ -179,17 +183,25 @@ namespace FileServant.Tests
             return Reply();
         }
 
-        // Runs a command with a data connection; returns the data read and the replies.
+        // Runs a command with a data connection; returns the data read and the replies. Mode "dropped": a passive
+        // connection that the client resets before the command.
         public string Transfer(string argCommand, string argUpload = null)
         {
             TcpClient data = null;
             TcpListener listener = null;
-            if (mode == "PASV" || mode == "EPSV")
+            if (mode == "PASV" || mode == "EPSV" || mode == "dropped")
             {
-                string reply = Send(mode);
+                string reply = Send(mode == "dropped" ? "EPSV" : mode);
                 Match m = Regex.Match(reply, mode == "PASV" ? @"\((\d+),(\d+),(\d+),(\d+),(\d+),(\d+)\)" : @"\(\|\|\|(\d+)\|\)");
                 int port = mode == "PASV" ? int.Parse(m.Groups[5].Value) * 256 + int.Parse(m.Groups[6].Value) : int.Parse(m.Groups[1].Value);
                 data = new TcpClient("127.0.0.1", port);
+                if (mode == "dropped")
+                {
+                    data.LingerState = new LingerOption(true, 0);
+                    data.Close();
+                    Thread.Sleep(300);
+                    return Send(argCommand) + Reply();
+                }
             }
             else
             {

@@ -13,7 +13,7 @@ namespace FileServant
 	public class FtpFileHandler : FtpHandler
 	{
 		private FileStore fileStore;
-		static IPAddress clientIP;
+		[ThreadStatic] static IPAddress clientIP; // each client is handled on a thread of its own
 		static CultureInfo enUS = new CultureInfo("en-US");
 		private enum Type {ASCII, Binary=1};
 
@@ -48,7 +48,7 @@ namespace FileServant
 				}
 				else if( cmd.StartsWith("port") )
 				{
-					string argStr = line.Substring(line.IndexOf(' '));
+					string argStr = line.Substring(line.IndexOf(' ')+1);
 					try
 					{
 						dataStreamHandler.SetPORT(argStr);
@@ -61,7 +61,7 @@ namespace FileServant
 				}
 				else if( cmd.StartsWith("eprt") )
 				{
-					string argStr = line.Substring(line.IndexOf(' '));
+					string argStr = line.Substring(line.IndexOf(' ')+1);
 					try
 					{
 						dataStreamHandler.SetEPRT(argStr);
@@ -576,6 +576,10 @@ namespace FileServant
 					catch(FtpException ex)
 					{
 						fin.Write(ex.Message+"\r\n");
+					}
+					catch(Exception ex)
+					{
+						fin.Write("426 Connection closed; transfer aborted.\r\n");
 					}
 					finally
 					{

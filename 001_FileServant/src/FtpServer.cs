@@ -29,13 +29,15 @@ namespace FtpServer
     public class DataStreamHandler
     {
         IPAddress localAddress;
+        IPAddress remoteAddress;
         IPEndPoint activeEndPoint;
         TcpListener passiveListener;
         TcpClient dataClient;
 
-        public DataStreamHandler(IPAddress argLocalAddress)
+        public DataStreamHandler(IPAddress argLocalAddress, IPAddress argRemoteAddress)
         {
             localAddress = argLocalAddress;
+            remoteAddress = argRemoteAddress;
         }
 
         public void SetPORT(string arg)
@@ -100,6 +102,9 @@ namespace FtpServer
                 }
                 else
                 {
+                    // an active connection goes back to the client only
+                    if (!activeEndPoint.Address.Equals(remoteAddress))
+                        throw new FtpException("425 Can't open data connection.");
                     dataClient = new TcpClient(activeEndPoint.AddressFamily);
                     dataClient.Connect(activeEndPoint);
                 }
@@ -234,7 +239,7 @@ namespace FileServant
                     }
                 }
 
-                handler.Handle(user, pass, stream, new DataStreamHandler(((IPEndPoint)tcpClient.Client.LocalEndPoint).Address), ((IPEndPoint)tcpClient.Client.RemoteEndPoint).Address);
+                handler.Handle(user, pass, stream, new DataStreamHandler(((IPEndPoint)tcpClient.Client.LocalEndPoint).Address, ((IPEndPoint)tcpClient.Client.RemoteEndPoint).Address), ((IPEndPoint)tcpClient.Client.RemoteEndPoint).Address);
             }
             catch (Exception e)
             {

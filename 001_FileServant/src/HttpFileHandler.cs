@@ -25,7 +25,7 @@ namespace FileServant
 		{
 			// this is the http 404 error message!
 			string responseString = "<html><head><title>404 Not Found</title></head>" +
-				"<body><h1>Not Found</h1><p>The requested URL " + url + " was not found on this server.</p></body></html>";
+				"<body><h1>Not Found</h1><p>The requested URL " + WebUtility.HtmlEncode(url) + " was not found on this server.</p></body></html>";
 			byte[] body   = Util.StringToUTF8Bytes(responseString);
 			List<string> headers = new List<string>();
 			headers.Add("HTTP/1.1 404 Not Found");
@@ -41,7 +41,7 @@ namespace FileServant
 		{
 			// http 400 error message
 			string responseString = "<html><head><title>400 Bad Request</title></head>" +
-				"<body><h1>Bad Request</h1><p>"+ message +"</p></body></html>";
+				"<body><h1>Bad Request</h1><p>"+ WebUtility.HtmlEncode(message) +"</p></body></html>";
 			byte[] body          = Util.StringToUTF8Bytes(responseString);
 			List<string> headers = new List<string>();
 			headers.Add("HTTP/1.1 400 Bad Request");
@@ -172,7 +172,7 @@ namespace FileServant
 						{							
 							// upload
 							responseString += "<form action=\"" +
-								virtualFile.virtualPath +
+								Util.UrlEncode(virtualFile.virtualPath) +
 								"\" method=\"post\" enctype=\"multipart/form-data\"><input type=\"file\" name=\"file\"/><input type=\"submit\" value=\"Upload File\"/></form>";
 							// new folder
 							responseString += "<form action=\"/\" method=\"post\"><input type=\"hidden\" name=\"action\" value=\"createdir\"/>" +
@@ -208,12 +208,12 @@ namespace FileServant
 								// rename file/folder
 								responseString += "<td><form action=\"/\" method=\"post\"><input type=\"hidden\" name=\"action\" value=\"rename\"/>" +
 									"<input type=\"hidden\" name=\"parameter1\" value=\"" +  Util.UrlEncode(file.virtualPath) + "\"/>" +
-									"<input type=\"test\" name=\"parameter2\" value=\"" + file.name + "\"/>" +
-									"<input type=\"submit\" value=\"Rename\" onclick=\"return confirm('Really rename " + file.name + "?')\" /></form></td>";
+									"<input type=\"test\" name=\"parameter2\" value=\"" + WebUtility.HtmlEncode(file.name) + "\"/>" +
+									"<input type=\"submit\" value=\"Rename\" onclick=\"return confirm('Really rename " + WebUtility.HtmlEncode(System.Web.HttpUtility.JavaScriptStringEncode(file.name)) + "?')\" /></form></td>";
 								// delete file/folder
 								responseString += "<td><form action=\"/\" method=\"post\"><input type=\"hidden\" name=\"action\" value=\"delete\"/>" +
 									"<input type=\"hidden\" name=\"parameter1\" value=\"" + Util.UrlEncode(file.virtualPath) + "\"/>" +
-									"<input type=\"submit\" value=\"Delete\" onclick=\"return confirm('Really DELETE " + file.name + "?')\"/></form></td>";
+									"<input type=\"submit\" value=\"Delete\" onclick=\"return confirm('Really DELETE " + WebUtility.HtmlEncode(System.Web.HttpUtility.JavaScriptStringEncode(file.name)) + "?')\"/></form></td>";
 								responseString += "</tr></table></div>";
 							}
 							responseString += "\n";
@@ -640,6 +640,7 @@ namespace FileServant
 						while (readpos < contentLength && vf.share.online)
 						{
 							bytesReadSingle = requestBody.Read(buffer, 0, buffer.Length);
+							if (bytesReadSingle == 0) break; // the client is gone
 							readpos += bytesReadSingle;
 							for (int i = 0; i < bytesReadSingle; i++)
 							{
@@ -673,6 +674,7 @@ namespace FileServant
 									while (readpos < contentLength)
 									{
 										bytesReadSingle = requestBody.Read(buffer, 0, buffer.Length);
+										if (bytesReadSingle == 0) break;
 										readpos += bytesReadSingle;
 									}
 									break;
@@ -680,11 +682,11 @@ namespace FileServant
 							}
 						}
 						operationInformation = vf.virtualPath.Substring(0, vf.virtualPath.LastIndexOf('/'));
-						operationSuccessfull = true;
+						operationSuccessfull = endMatchProgress == matchingBytes.Length; // the end boundary has come
 					}
 					catch (Exception)
 					{
-						return; // timeout
+						// timeout: the upload has failed
 					}
 					finally
 					{

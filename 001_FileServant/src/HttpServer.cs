@@ -152,7 +152,11 @@ namespace FileServant
                 lock (this)
                 {
                     if (handler == null)
+                    {
+                        // cancelled before it began: served all the same
+                        server.HasBeenServed(this);
                         return;
+                    }
 
                     running = true;
                 }
@@ -188,7 +192,7 @@ namespace FileServant
                         else if (request_str.StartsWith("POST "))
                             m = RequestMethod.POST;
                         else
-                            ServeErrorAndThrow(404, "Request method not supported: " + request_str, networkStream, true);
+                            ServeErrorAndThrow(501, "Request method not supported: " + request_str, networkStream, true);
 
                         string url = request_str.Substring(request_str.IndexOf(' ') + 1);
                         url = Uri.UnescapeDataString(url.Substring(0, url.IndexOf(' ')));
@@ -203,7 +207,7 @@ namespace FileServant
                 catch (Exception e)
                 {
                     //unhandled exception -> server error!
-                    if (networkStream != null)
+                    if (networkStream != null && !e.Message.EndsWith(" Error served"))
                         ServeErrorAndThrow(500, null, networkStream, false);
                 }
                 finally
