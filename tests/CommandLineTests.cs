@@ -117,6 +117,17 @@ namespace FileServant.Tests
             }
         }
 
+        [Fact]
+        public void ServingControlKeepsAFolderNameWhole()
+        {
+            using (Served s = new Served(FileStore.Permission.read))
+            {
+                string named = Directory.CreateDirectory(Path.Combine(folder, "Dokumente € 日本")).FullName;
+                Assert.Equal(named, s.control.CreateShare(new FileStore.URL("Other"), named, FileStore.Permission.read, null, null).directory.FullName);
+                Assert.Contains(named, s.control.ListShares().ConvertAll(share => share.directory.FullName));
+            }
+        }
+
         static bool Answers(int argPort)
         {
             try
@@ -133,6 +144,7 @@ namespace FileServant.Tests
         [Theory]
         [InlineData("9.9.9.9", "A newer version (9.9.9.9) is available online!\nDownload update here: http://downloads.invalid/FileServant.msi")]
         [InlineData("1.0.0.0", "Version 1.0.0.0 (latest version)")]
+        [InlineData("not a version", "Version 1.0.0.0 (latest version)")]
         public void HeaderTellsWhetherANewerVersionIsOnline(string argOnline, string argNotice)
         {
             string versionFile = Path.Combine(configHome, "latestversion.txt");

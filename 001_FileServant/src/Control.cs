@@ -490,7 +490,7 @@ namespace FileServant
         public String RemoteExecute(String command)
         {
             NamedPipeClientStream pipe = new NamedPipeClientStream(Util.toolPipeName);
-            pipe.Connect(1000);
+            try { pipe.Connect(1000); } catch (Exception) { pipe.Close(); throw; }
             if (pipe.IsConnected)
             {
                 try
@@ -515,10 +515,7 @@ namespace FileServant
 
         private static String ToBase64(String s)
         {
-            char[] chars = s.ToCharArray();
-            byte[] bytes = new byte[chars.Length];
-            for (int i = 0; i < chars.Length; i++)
-                bytes[i] = (byte)chars[i];
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(s);
 
             return Convert.ToBase64String(bytes);
         }
@@ -526,9 +523,7 @@ namespace FileServant
         private static String FromBase64(String s)
         {
             byte[] bytes = Convert.FromBase64String(s);
-            String result = "";
-            for (int i = 0; i < bytes.Length; i++)
-                result += (char)bytes[i];
+            String result = System.Text.Encoding.UTF8.GetString(bytes);
 
             return result;
         }
@@ -536,7 +531,7 @@ namespace FileServant
 
         private static String ReadLineFromStream(Stream readFrom)
         {
-            String result = "";
+            List<byte> result = new List<byte>();
             int b;
             for (b = readFrom.ReadByte(); b >= 0; b = readFrom.ReadByte())
             {
@@ -545,9 +540,9 @@ namespace FileServant
                     break;
 
                 if (chr != '\r')
-                    result += chr;
+                    result.Add((byte)b);
             }
-            return result;
+            return System.Text.Encoding.UTF8.GetString(result.ToArray());
         }
 
 

@@ -393,8 +393,12 @@ namespace FileServant
                     {
                         string shareName = args[1];
                         string fsPath = args[2];
-                        DirectoryInfo di = new DirectoryInfo(fsPath);
-                        fsPath = di.FullName;
+                        try
+                        {
+                            DirectoryInfo di = new DirectoryInfo(fsPath);
+                            fsPath = di.FullName;
+                        }
+                        catch (Exception) { } // the serving process refuses a path it can't take
                         FileStore.Permission perm = FileStore.Permission.read;
                         if (args[3] == "rw")
                         {
@@ -630,7 +634,7 @@ namespace FileServant
                 if (info.Exists)
                 {
                     DateTime dt = info.LastWriteTime;
-                    if (dt.DayOfYear == DateTime.Now.DayOfYear)
+                    if (dt.Date == DateTime.Now.Date)
                     {
                         // already checked today, don't check again
                         StreamReader reader = new StreamReader(info.OpenRead());
@@ -642,9 +646,9 @@ namespace FileServant
                         {
                             onlineVersion = this.myVersion;
                         }
-                        else
+                        else if (!System.Version.TryParse(oVersion.versionNumber, out onlineVersion))
                         {
-                            onlineVersion = new System.Version(oVersion.versionNumber);
+                            onlineVersion = this.myVersion;
                         }
                         checkDone = true;
                         return;
@@ -693,9 +697,9 @@ namespace FileServant
             {
                 onlineVersion = this.myVersion;
             }
-            else
+            else if (!System.Version.TryParse(oVersion.versionNumber, out onlineVersion))
             {
-                onlineVersion = new System.Version(oVersion.versionNumber);
+                onlineVersion = this.myVersion;
             }
             this.checkDone = true;
         }
@@ -711,12 +715,16 @@ namespace FileServant
             {
                 HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(updateServer);
                 request.Method = "GET";
-                WebResponse response = request.GetResponse();
-                StreamReader reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
-                string verNumStr = reader.ReadLine();
-                string url = reader.ReadLine();
-                reader.Close();
-                response.Close();
+                string verNumStr;
+                string url;
+                using (WebResponse response = request.GetResponse())
+                {
+                    StreamReader reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
+                    verNumStr = reader.ReadLine();
+                    url = reader.ReadLine();
+                    reader.Close();
+                    response.Close();
+                }
                 if (verNumStr != null && url != null)
                 {
                     return new OnlineVersion(verNumStr, url);
