@@ -64,6 +64,14 @@ namespace FileServant.Tests
             new CustomActions().Uninstall(new Hashtable());
             Assert.Equal(OriginalPath, SystemPath());
             Assert.Contains("No rules match the specified criteria.", FirewallRules());
+
+            // an entry that only ends as the program's folder does is another folder
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(EnvironmentKey))
+                key.SetValue("Path", OriginalPath + ";/old" + installFolder);
+            new CustomActions().Install(new Hashtable());
+            Assert.Equal(OriginalPath + ";/old" + installFolder + ";" + installFolder, SystemPath());
+            new CustomActions().Uninstall(new Hashtable());
+            Assert.Equal(OriginalPath + ";/old" + installFolder, SystemPath());
         }
     }
 }

@@ -62,9 +62,11 @@ namespace InstallerActions
                 byte[] bytes = new byte[info.Length];
                 var reader = info.OpenRead();
                 int read = 0;
+                int total = 0;
                 do
                 {
-                    read = reader.Read(bytes, read, bytes.Length - read);
+                    read = reader.Read(bytes, total, bytes.Length - total);
+                    total += read;
                 } while (read != 0);
                 reader.Close();
 
@@ -119,7 +121,7 @@ namespace InstallerActions
 
             bool ok = true;
 
-            bool found = oldSearchPath.EndsWith(lowerValue) || oldSearchPath.StartsWith(lowerValue + ";") || oldSearchPath.IndexOf(";" + lowerValue + ";") >= 0 || oldSearchPath == lowerValue;
+            bool found = oldSearchPath.EndsWith(";" + lowerValue) || oldSearchPath.StartsWith(lowerValue + ";") || oldSearchPath.IndexOf(";" + lowerValue + ";") >= 0 || oldSearchPath == lowerValue;
 
             if (shouldBePresent)
             {
@@ -146,7 +148,7 @@ namespace InstallerActions
                     {
                         if (start + lowerValue.Length < oldSearchPath.Length)
                         {
-                            if (oldSearchPath[start + lowerValue.Length] == ';')
+                            if (oldSearchPath[start + lowerValue.Length] == ';' && (start == 0 || oldSearchPath[start - 1] == ';'))
                                 break;
                             else
                                 start = oldSearchPath.IndexOf(lowerValue, start + 1);
@@ -168,6 +170,7 @@ namespace InstallerActions
 
                 ok = oldPath == newPath;
             }
+            root.Close();
 
             UIntPtr res;
             SendMessageTimeout((IntPtr)0xffff, 0x001a, (UIntPtr)0, "Environment", SendMessageTimeoutFlags.SMTO_NORMAL, 10000, out res);
