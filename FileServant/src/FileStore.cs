@@ -181,7 +181,7 @@ namespace FileServant
         {
             try
             {
-                SafeFileHandle handle = Util.CreateFile(dir.FullName, 0x80000000, 3, IntPtr.Zero, 3, 0x02000001, IntPtr.Zero);
+                SafeFileHandle handle = Util.CreateFile(dir.FullName, Util.GENERIC_READ, Util.FILE_SHARE_READ | Util.FILE_SHARE_WRITE, IntPtr.Zero, Util.OPEN_EXISTING, Util.FILE_FLAG_BACKUP_SEMANTICS | Util.FILE_ATTRIBUTE_READONLY, IntPtr.Zero);
                 if (handle.IsInvalid == false)
                 {
                     return handle;
