@@ -358,7 +358,7 @@ namespace FileServant
 			{
 				long contentLength = 0;
 				bool multipartFormData = false;
-				bool contentLengthPresent = false;
+				bool formUrlEncoded = false;
 				string postBoundary = null;
 				string postContentTransferEncoding = "binary";
 				foreach (string header in requestHeaders)
@@ -370,7 +370,7 @@ namespace FileServant
 					if (header.StartsWith("Content-Type: application/x-www-form-urlencoded"))
 					{
 						// used for operations
-						contentLengthPresent = true;
+						formUrlEncoded = true;
 					}
 					if (header.StartsWith("Content-Transfer-Encoding: "))
 					{
@@ -386,7 +386,7 @@ namespace FileServant
 				string operationInformation = null;
 				bool operationSuccessfull = false;
 				
-				if (url == "/" && contentLengthPresent)
+				if (url == "/" && formUrlEncoded)
 				{	
 					// Content-Type would be application/x-www-form-urlencoded
 
@@ -628,9 +628,9 @@ namespace FileServant
 						return;
 					}
 					
-					Stream responseFileStream = fileStore.WriteFile(vf, 0, username, password);
+					Stream uploadFileStream = fileStore.WriteFile(vf, 0, username, password);
 					Log.FileWrite(clientIP, vf);					
-					BufferedStream fileOut = new BufferedStream(responseFileStream);
+					BufferedStream fileOut = new BufferedStream(uploadFileStream);
 					// i tried 2 MiB but ran into timeouts at end of transfer
 					byte[] buffer = new byte[524288];
 					int bytesReadSingle = 0;
