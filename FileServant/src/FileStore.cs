@@ -211,14 +211,14 @@ namespace FileServant
         {
             string urlStr = url.GetURL();
 
-            string path1 = urlStr;
-            if (path1.IndexOf('/') != path1.LastIndexOf('/'))
+            string rootDirName = urlStr;
+            if (rootDirName.IndexOf('/') != rootDirName.LastIndexOf('/'))
             {
-                path1 = urlStr.Substring(0, urlStr.IndexOf('/', 1));
+                rootDirName = urlStr.Substring(0, urlStr.IndexOf('/', 1));
             }
 
             RootShare rootShare;
-            if (!shareMap.TryGetValue(path1, out rootShare) || rootShare == null)
+            if (!shareMap.TryGetValue(rootDirName, out rootShare) || rootShare == null)
                 throw new VirtualPathDoesNotExist(urlStr);
 
             return rootShare;
