@@ -28,8 +28,8 @@ namespace FileServant
 			FileStore.VirtualFile workingDirectory = fileStore.GetFile(new FileStore.URL("/"), user, pass, false);
 			FileStore.RootShare renameShare = null;
 			FileStore.URL renameURL = null;
-			StreamWriter fin = Util.GetStreamWriter(commandStream);
-			fin.AutoFlush = true;
+			StreamWriter commandWriter = Util.GetStreamWriter(commandStream);
+			commandWriter.AutoFlush = true;
 			long resumePosition = 0;
 
 			while ((renameShare == null) || renameShare.online)
@@ -39,11 +39,11 @@ namespace FileServant
 
 				if( cmd.StartsWith("user") )
 				{
-					fin.Write("530 Can't change to another user.\r\n");
+					commandWriter.Write("530 Can't change to another user.\r\n");
 				}
 				else if( cmd.StartsWith("quit") )
 				{
-					fin.Write("221 Goodbye.\r\n");
+					commandWriter.Write("221 Goodbye.\r\n");
 					break;
 				}
 				else if( cmd.StartsWith("port") )
@@ -52,11 +52,11 @@ namespace FileServant
 					try
 					{
 						dataStreamHandler.SetPORT(argStr);
-						fin.Write("200 PORT command successful. Consider using PASV.\r\n");
+						commandWriter.Write("200 PORT command successful. Consider using PASV.\r\n");
 					}
 					catch(FtpException ex)
 					{
-						fin.Write(ex.Message+"\r\n");
+						commandWriter.Write(ex.Message+"\r\n");
 					}
 				}
 				else if( cmd.StartsWith("eprt") )
@@ -65,11 +65,11 @@ namespace FileServant
 					try
 					{
 						dataStreamHandler.SetEPRT(argStr);
-						fin.Write("200 EPRT command successful. Consider using EPSV.\r\n");
+						commandWriter.Write("200 EPRT command successful. Consider using EPSV.\r\n");
 					}
 					catch(FtpException ex)
 					{
-						fin.Write(ex.Message+"\r\n");
+						commandWriter.Write(ex.Message+"\r\n");
 					}
 				}
 				else if( cmd.StartsWith("pasv") )
@@ -77,11 +77,11 @@ namespace FileServant
 					if( cmd == "pasv" )
 					{
 						string argStr = dataStreamHandler.SetPASV();
-						fin.Write("227 Entering Passive Mode "+argStr+".\r\n");
+						commandWriter.Write("227 Entering Passive Mode "+argStr+".\r\n");
 					}
 					else
 					{
-						fin.Write("500 Syntax error, command unrecognized.\r\n");
+						commandWriter.Write("500 Syntax error, command unrecognized.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("epsv") )
@@ -92,65 +92,65 @@ namespace FileServant
 						argStr = line.Substring(line.IndexOf(' '));
 					}
 					string result = dataStreamHandler.SetEPSV(argStr, clientIP.AddressFamily);
-					fin.Write("229 Entering Extended Passive Mode "+result+".\r\n");
+					commandWriter.Write("229 Entering Extended Passive Mode "+result+".\r\n");
 				}
 				else if( cmd.StartsWith("type") )
 				{
 					if( cmd == "type a" )
 					{
-						fin.Write("200 Switching to ASCII mode.\r\n");
+						commandWriter.Write("200 Switching to ASCII mode.\r\n");
 					}
 					else if( cmd == "type i" )
 					{
-						fin.Write("200 Switching to Binary mode.\r\n");
+						commandWriter.Write("200 Switching to Binary mode.\r\n");
 					}
 					else
 					{
-						fin.Write("500 Unrecognised TYPE command.\r\n");
+						commandWriter.Write("500 Unrecognised TYPE command.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("mode") )
 				{
 					if( cmd == "mode s" )
 					{
-						fin.Write("200 Mode set to STREAM.\r\n");
+						commandWriter.Write("200 Mode set to STREAM.\r\n");
 					}
 					else
 					{
-						fin.Write("504 Bad MODE command. Only S is supported!\r\n");
+						commandWriter.Write("504 Bad MODE command. Only S is supported!\r\n");
 					}
 				}
 				else if( cmd.StartsWith("stru") )
 				{
 					if( cmd == "stru f" )
 					{
-						fin.Write("200 Structure set to FILE.\r\n");
+						commandWriter.Write("200 Structure set to FILE.\r\n");
 					}
 					else
 					{
-						fin.Write("504 Bad STRU command. Only F is supported!\r\n");
+						commandWriter.Write("504 Bad STRU command. Only F is supported!\r\n");
 					}
 				}
 				else if( cmd.StartsWith("noop") )
 				{
 					if( cmd == "noop" )
 					{
-						fin.Write("200 NOOP ok.\r\n");
+						commandWriter.Write("200 NOOP ok.\r\n");
 					}
 					else
 					{
-						fin.Write("500 Syntax error, command unrecognized.\r\n");
+						commandWriter.Write("500 Syntax error, command unrecognized.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("pwd") || cmd.StartsWith("xpwd") )
 				{
 					if( cmd == "pwd" || cmd == "xpwd" )
 					{
-						fin.Write("257 \""+workingDirectory.virtualPath.Replace("\"","\"\"")+"\"\r\n");
+						commandWriter.Write("257 \""+workingDirectory.virtualPath.Replace("\"","\"\"")+"\"\r\n");
 					}
 					else
 					{
-						fin.Write("500 Syntax error, command unrecognized.\r\n");
+						commandWriter.Write("500 Syntax error, command unrecognized.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("cwd") || cmd.StartsWith("cdup") )
@@ -170,20 +170,20 @@ namespace FileServant
 						if( newDirectory.type == FileStore.VirtualFile.filetype.directory )
 						{
 							workingDirectory = newDirectory;
-							fin.Write("250 Directory successfully changed.\r\n");
+							commandWriter.Write("250 Directory successfully changed.\r\n");
 						}
 						else
 						{
-							fin.Write("550 Failed to change directory. Path is a file!\r\n");
+							commandWriter.Write("550 Failed to change directory. Path is a file!\r\n");
 						}
 					}
 					catch(FileStore.AuthenticationRequired ex)
 					{
-						fin.Write("550 Blocked. Log in with correct username and password to access!\r\n");
+						commandWriter.Write("550 Blocked. Log in with correct username and password to access!\r\n");
 					}
 					catch(Exception ex)
 					{
-						fin.Write("550 Failed to change directory.\r\n");
+						commandWriter.Write("550 Failed to change directory.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("mkd") )
@@ -198,15 +198,15 @@ namespace FileServant
 						FileStore.URL url = new FileStore.URL(path);
 						FileStore.VirtualFile newDirectory = fileStore.CreateDirectory(url, user, pass);
 						Log.FileWrite( clientIP, newDirectory );
-						fin.Write("257 \""+url.GetURL().Replace("\"","\"\"")+"\" created.\r\n");
+						commandWriter.Write("257 \""+url.GetURL().Replace("\"","\"\"")+"\" created.\r\n");
 					}
 					catch(FileStore.AuthenticationRequired ex)
 					{
-						fin.Write("550 Blocked. Log in with correct username and password to access!\r\n");
+						commandWriter.Write("550 Blocked. Log in with correct username and password to access!\r\n");
 					}
 					catch(Exception ex)
 					{
-						fin.Write("550 Failed to make a directory.\r\n");
+						commandWriter.Write("550 Failed to make a directory.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("rmd") )
@@ -222,27 +222,27 @@ namespace FileServant
 						FileStore.VirtualFile dir = fileStore.GetFile(url, user, pass, false);
 						if( dir.type == FileStore.VirtualFile.filetype.file || dir.permission == FileStore.Permission.read || dir.virtualPath.LastIndexOf('/')==0 )
 						{
-							fin.Write("550 Failed to delete directory.\r\n");
+							commandWriter.Write("550 Failed to delete directory.\r\n");
 						}
 						else
 						{
 							Log.FileWrite( clientIP, dir );
 							fileStore.Delete( dir, user, pass );
-							fin.Write("250 Directory deleted.\r\n");
+							commandWriter.Write("250 Directory deleted.\r\n");
 						}
 					}
 					catch(FileStore.AuthenticationRequired ex)
 					{
-						fin.Write("550 Blocked. Log in with correct username and password to access!\r\n");
+						commandWriter.Write("550 Blocked. Log in with correct username and password to access!\r\n");
 					}
 					catch(Exception ex)
 					{
-						fin.Write("550 Failed to delete directory.\r\n");
+						commandWriter.Write("550 Failed to delete directory.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("feat")  )
 				{
-					fin.Write("211-Features:\r\n"
+					commandWriter.Write("211-Features:\r\n"
 						+" UTF8\r\n"
 						+" XPWD\r\n"
 						+" EPSV\r\n"
@@ -253,11 +253,11 @@ namespace FileServant
 				{
 					if( cmd == "opts utf8 on" )
 					{
-						fin.Write("200 Always in UTF8 mode.\r\n");
+						commandWriter.Write("200 Always in UTF8 mode.\r\n");
 					}
 					else
 					{
-						fin.Write("501 Option not understood.\r\n");
+						commandWriter.Write("501 Option not understood.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("rnfr") )
@@ -275,27 +275,27 @@ namespace FileServant
 						if( file.permission == FileStore.Permission.readwrite )
 						{
 							renameURL = url;
-							fin.Write("350 Ready for RNTO.\r\n");
+							commandWriter.Write("350 Ready for RNTO.\r\n");
 						}
 						else
 						{
-							fin.Write("550 RNFR command failed.\r\n");
+							commandWriter.Write("550 RNFR command failed.\r\n");
 						}
 					}
 					catch(FileStore.AuthenticationRequired ex)
 					{
-						fin.Write("550 Blocked. Log in with correct username and password to access!\r\n");
+						commandWriter.Write("550 Blocked. Log in with correct username and password to access!\r\n");
 					}
 					catch(Exception ex)
 					{
-						fin.Write("550 RNFR command failed.\r\n");
+						commandWriter.Write("550 RNFR command failed.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("rnto") )
 				{
 					if( renameURL == null )
 					{
-						fin.Write("503 RNFR required first.\r\n");
+						commandWriter.Write("503 RNFR required first.\r\n");
 					}
 					else
 					{
@@ -313,15 +313,15 @@ namespace FileServant
 							Log.FileWrite(clientIP, fileFrom);
 							Log.FileWrite(clientIP, fileTo);
 							renameURL = null;
-							fin.Write("250 Rename successful.\r\n");
+							commandWriter.Write("250 Rename successful.\r\n");
 						}
 						catch(FileStore.AuthenticationRequired ex)
 						{
-							fin.Write("550 Blocked. Log in with correct username and password to access!\r\n");
+							commandWriter.Write("550 Blocked. Log in with correct username and password to access!\r\n");
 						}
 						catch(Exception ex)
 						{
-							fin.Write("550 Rename failed.\r\n");
+							commandWriter.Write("550 Rename failed.\r\n");
 						}
 					}
 				}
@@ -339,20 +339,20 @@ namespace FileServant
 						if( file.type == FileStore.VirtualFile.filetype.file )
 						{
 							long size = file.GetSize();
-							fin.Write("213 "+size+"\r\n");
+							commandWriter.Write("213 "+size+"\r\n");
 						}
 						else
 						{
-							fin.Write("550 Could not get file size.\r\n");
+							commandWriter.Write("550 Could not get file size.\r\n");
 						}
 					}
 					catch(FileStore.AuthenticationRequired ex)
 					{
-						fin.Write("550 Blocked. Log in with correct username and password to access!\r\n");
+						commandWriter.Write("550 Blocked. Log in with correct username and password to access!\r\n");
 					}
 					catch(Exception ex)
 					{
-						fin.Write("550 Could not get file size.\r\n");
+						commandWriter.Write("550 Could not get file size.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("dele") )
@@ -368,15 +368,15 @@ namespace FileServant
 						FileStore.VirtualFile file = fileStore.GetFile(url, user, pass, false);
 						Log.FileWrite( clientIP, file );
 						fileStore.Delete( file, user, pass );
-						fin.Write("250 File deleted.\r\n");
+						commandWriter.Write("250 File deleted.\r\n");
 					}
 					catch(FileStore.AuthenticationRequired ex)
 					{
-						fin.Write("550 Blocked. Log in with correct username and password to access!\r\n");
+						commandWriter.Write("550 Blocked. Log in with correct username and password to access!\r\n");
 					}
 					catch(Exception ex)
 					{
-						fin.Write("550 Failed to delete file.\r\n");
+						commandWriter.Write("550 Failed to delete file.\r\n");
 					}
 				}
 				else if( cmd.StartsWith("rest") )
@@ -393,7 +393,7 @@ namespace FileServant
 					{
 						resumePosition = 0;
 					}
-					fin.Write("350 Restart position accepted ("+resumePosition+").\r\n");
+					commandWriter.Write("350 Restart position accepted ("+resumePosition+").\r\n");
 				}
 				else if( cmd.StartsWith("retr") )
 				{
@@ -414,43 +414,43 @@ namespace FileServant
 							Log.FileServe( clientIP, file );
 							localInputStream = new BufferedStream(fileStore.ReadFile(file, user, pass));
 							Stream ftpDataStream = new BufferedStream(dataStreamHandler.GetDataStream());
-							fin.Write("150 Opening BINARY mode data connection for "+file.name+" ("+(size-reqSeek)+" bytes).\r\n");
+							commandWriter.Write("150 Opening BINARY mode data connection for "+file.name+" ("+(size-reqSeek)+" bytes).\r\n");
 
 							if( reqSeek > 0 )
 							{
 								localInputStream.Seek(reqSeek, SeekOrigin.Begin);
 							}
 							byte[] buffer = new byte[512*1024];
-							int l;
+							int read;
 							while( reqSeek < size && file.share.online )
 							{
-								l = localInputStream.Read(buffer, 0, buffer.Length);
-								if( l == 0 )
+								read = localInputStream.Read(buffer, 0, buffer.Length);
+								if( read == 0 )
 								{
 									break;
 								}
-								ftpDataStream.Write(buffer, 0, l);
-								reqSeek += l;
+								ftpDataStream.Write(buffer, 0, read);
+								reqSeek += read;
 							}
 							ftpDataStream.Flush();
-							fin.Write("226 File send OK.\r\n");
+							commandWriter.Write("226 File send OK.\r\n");
 						}
 						else
 						{
-							fin.Write("550 Failed to open file.\r\n");
+							commandWriter.Write("550 Failed to open file.\r\n");
 						}
 					}
 					catch(FileStore.AuthenticationRequired ex)
 					{
-						fin.Write("550 Blocked. Log in with correct username and password to access!\r\n");
+						commandWriter.Write("550 Blocked. Log in with correct username and password to access!\r\n");
 					}
 					catch(FtpException ex)
 					{
-						fin.Write(ex.Message+"\r\n");
+						commandWriter.Write(ex.Message+"\r\n");
 					}
 					catch(Exception ex)
 					{
-						fin.Write("550 An error occured.\r\n");
+						commandWriter.Write("550 An error occured.\r\n");
 					}
 					finally
 					{
@@ -469,11 +469,11 @@ namespace FileServant
 						bool isStat=cmd.StartsWith("stat");
 						if( isStat )
 						{
-							fin.Write("213-Status follows:\r\n");
+							commandWriter.Write("213-Status follows:\r\n");
 						}
 						else
 						{
-							fin.Write("150 Here comes the directory listing.\r\n");
+							commandWriter.Write("150 Here comes the directory listing.\r\n");
 						}
 						Stream ftpDataStream = isStat ? null : dataStreamHandler.GetDataStream();
 /*
@@ -555,10 +555,10 @@ namespace FileServant
 						{
 							foreach( string statLine in dirList )
 							{
-								fin.Write( statLine + "\r\n" );
+								commandWriter.Write( statLine + "\r\n" );
 							}
-							fin.Write( "213 End of status\r\n" );
-							fin.Flush();
+							commandWriter.Write( "213 End of status\r\n" );
+							commandWriter.Flush();
 						}
 						else
 						{
@@ -569,17 +569,17 @@ namespace FileServant
 							}
 							ftpDataWriter.Flush();
 							ftpDataStream.Flush();
-							fin.Write("226 Directory send OK.\r\n" );
+							commandWriter.Write("226 Directory send OK.\r\n" );
 							ftpDataStream.Close();
 						}
 					}
 					catch(FtpException ex)
 					{
-						fin.Write(ex.Message+"\r\n");
+						commandWriter.Write(ex.Message+"\r\n");
 					}
 					catch(Exception ex)
 					{
-						fin.Write("426 Connection closed; transfer aborted.\r\n");
+						commandWriter.Write("426 Connection closed; transfer aborted.\r\n");
 					}
 					finally
 					{
@@ -620,35 +620,35 @@ namespace FileServant
 						Log.FileWrite( clientIP, file );
 
 						Stream ftpDataStream = new BufferedStream(dataStreamHandler.GetDataStream());
-						fin.Write("150 Opening BINARY mode data connection for "+file.name+".\r\n");
+						commandWriter.Write("150 Opening BINARY mode data connection for "+file.name+".\r\n");
 
 						byte[] buffer = new byte[512*1024];
-						long l = 0;
-						int l2;
+						long written = 0;
+						int read;
 						while( file.share.online )
 						{
-							l2 = ftpDataStream.Read(buffer, 0, buffer.Length);
-							if( l2 == 0 )
+							read = ftpDataStream.Read(buffer, 0, buffer.Length);
+							if( read == 0 )
 							{
 								break;
 							}
-							localOutputStream.Write(buffer, 0, l2);
-							l += l2;
+							localOutputStream.Write(buffer, 0, read);
+							written += read;
 						}
 						localOutputStream.Flush();
-						fin.Write("226 File written OK ("+l+" bytes).\r\n");
+						commandWriter.Write("226 File written OK ("+written+" bytes).\r\n");
 					}
 					catch(FileStore.AuthenticationRequired ex)
 					{
-						fin.Write("532 Blocked. Log in with correct username and password to access!\r\n");
+						commandWriter.Write("532 Blocked. Log in with correct username and password to access!\r\n");
 					}
 					catch(FtpException ex)
 					{
-						fin.Write(ex.Message+"\r\n");
+						commandWriter.Write(ex.Message+"\r\n");
 					}
 					catch(Exception ex)
 					{
-						fin.Write("553 An error occured.\r\n");
+						commandWriter.Write("553 An error occured.\r\n");
 					}
 					finally
 					{
@@ -663,16 +663,16 @@ namespace FileServant
 				{
 					if( cmd == "syst" )
 					{
-						fin.Write("215 UNIX Type: L8\r\n");
+						commandWriter.Write("215 UNIX Type: L8\r\n");
 					}
 					else
 					{
-						fin.Write("500 Syntax error, command unrecognized.\r\n");
+						commandWriter.Write("500 Syntax error, command unrecognized.\r\n");
 					}
 				}
 				else
 				{
-					fin.Write("500 Unknown command.\r\n");
+					commandWriter.Write("500 Unknown command.\r\n");
 				}
 			}
 		}
