@@ -45,7 +45,6 @@ namespace FileServant
 
         private static bool FromCommandPrompt()
         {
-            Process currentProcess = Process.GetCurrentProcess();
             Process parentProcess = null;
 
             IntPtr hWnd = GetForegroundWindow();
@@ -59,7 +58,6 @@ namespace FileServant
 
         private static void Attatch()
         {
-            Process currentProcess = Process.GetCurrentProcess();
             Process parentProcess = null;
 
             IntPtr hWnd = GetForegroundWindow();

@@ -599,7 +599,6 @@ namespace FileServant
 							path = workingDirectory.virtualPath+"/"+path;
 						}
 						FileStore.URL url = new FileStore.URL(path);
-						FileStore.URL dirurl = new FileStore.URL(url.GetURL().Substring(0, url.GetURL().LastIndexOf('/')));
 						FileStore.VirtualFile file = fileStore.GetFile(url, user, pass, true);
 
 						if( cmd.StartsWith("appe") )
